@@ -8,12 +8,10 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Forms;
 using CORE.Support;
 using CORE.Synchronizing;
 using CORE.Repositories;
 using CORE.Interfaces;
-using CORE.EventArgs;
 using CORE.Settings;
 using CORE.RequestAndResponses;
 
@@ -82,6 +80,7 @@ namespace CORE.Synchronizer
                 string p = Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase);
                 if (p.StartsWith(@"file:\"))
                     p = p.Substring(6);
+                else if (p.StartsWith("file:")) p = p.Substring(5);
                 return p;
             }
         }
