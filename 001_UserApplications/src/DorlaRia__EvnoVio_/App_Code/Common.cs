@@ -46,6 +46,7 @@ namespace NoLIMS.SyncSide
                 var appPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().CodeBase);
                 if (appPath.StartsWith(@"file:\"))
                     appPath = appPath.Substring(6);
+                else if (appPath.StartsWith("file:")) appPath = appPath.Substring(5);
                 return appPath;
             }
         }

@@ -472,6 +472,8 @@ namespace NoLIMS.SyncSide
         private void SendJsonFiles()
         {
             var tempFolder = System.IO.Path.Combine(Common.AppPath, Settings.TempLocation);
+            if (!System.IO.Directory.Exists(tempFolder))
+                System.IO.Directory.CreateDirectory(tempFolder);
             var files = System.IO.Directory.GetFiles(tempFolder, "*.json");
 
             try
