@@ -12,7 +12,7 @@ namespace Tests
 {
     public class JournalManagerTests
     {
-        private readonly String _location = Path.Combine(Path.GetTempPath(), "journals-" + Guid.NewGuid().ToString("N"));
+        private readonly String _location = Path.Combine(AppContext.BaseDirectory, "JournalTests", Guid.NewGuid().ToString("N"));
 
         public JournalManagerTests()
         {
