@@ -5,7 +5,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using CORE;
+using CORE.Interfaces;
 using CORE.RequestAndResponses;
 using CORE.Synchronizer;
 using CORE.Synchronizing;
@@ -206,5 +208,68 @@ namespace Tests
             Assert.Equal(_processor.Settings.ErrorEmail, email.ToEmail);
             Assert.StartsWith("Error Synchronizing to CORE", email.Subject);
         }
+
+        private void AddClientWithJournal(String name, TestClient client, Int32 syncAttempts)
+        {
+            _processor.ClientSynchronizers.Add(name, client);
+            JournalManager.SaveJournal(name, new JournalRecord()
+            {
+                RepoName = "TestOrder",
+                CoreKey = name + "-order",
+                SyncAttempts = syncAttempts,
+                RepoItem = JObject.Parse("{'key': '" + name + "-order', 'errors': []}")
+            });
+        }
+
+        [Fact]
+        public void ClientGoingOfflineDuringItsJournalKeepsItForTheNextCycle()
+        {
+            AddClientWithJournal("A", new TestClient() { Adding = () => throw new ClientOfflineException("A is down") }, 0);
+            Boolean bOnline = true;
+            TestClient b = new TestClient() { Online = () => bOnline };
+            b.Adding = () => { bOnline = false; throw new Exception("B is down"); };
+            AddClientWithJournal("B", b, 0);
+
+            Assert.True(Task.Run(() => _processor.ProcessClientJournals()).Wait(20000));
+            Assert.Single(JournalManager.GetStoredJournals("A", 0));
+            Assert.Equal("Client OFFLINE", JournalManager.GetStoredJournals("B", 0).Single().LastError);
+        }
+
+        [Fact]
+        public void ClientsSyncedTogetherEachReportTheirOwnFailedJournal()
+        {
+            ManualResetEventSlim aAdding = new ManualResetEventSlim(), bInformed = new ManualResetEventSlim();
+            AddClientWithJournal("A", new TestClient() { Adding = () => { aAdding.Set(); bInformed.Wait(20000); throw new Exception("A failed"); } }, 2);
+            AddClientWithJournal("B", new TestClient() { Online = () => aAdding.Wait(20000), Informed = () => bInformed.Set() }, 0);
+
+            _processor.ProcessClientJournals();
+
+            JObject info = JObject.Parse(File.ReadAllText(Directory.GetFiles(Path.Combine(_bin, "Journals", "A"), "*.ERRORINFO").Single()));
+            Assert.Equal("A", (String)info["To"]);
+            Assert.Equal("A-order", (String)info["FromKey"]);
+        }
+    }
+
+    // a client plug-in whose answers the test sets
+    public class TestClient : IClientSynchronizer
+    {
+        public Func<Boolean> Online = () => true;
+        public Action Adding = () => { };
+        public Action Informed = () => { };
+        public String SupportEmailAddress => "test-lab@localhost";
+        public MessageResponse IsOnline => Online() ? MessageResponse.IsSuccessful() : MessageResponse.HasFailed("offline");
+        public void Setup(String name, SynchronizerSettings settings, CoreConnectionV8 core) { }
+        public List<JournalIndex> GetNextJournals() => new List<JournalIndex>();
+        public void ProcessingJournal(String journalKey) { }
+        public void ArchieveJournal(String journalKey) { }
+        public JObject UpdateCoreJournalItem(JournalIndex journal, JObject coreItem) => null;
+        public void AfterUpdateToCoreItemJournal(String repoName, String key, JObject coreItem) { }
+        public KeyResponse AddNewItem(String repoName, String json) { Adding(); return new KeyResponse() { Compete = true }; }
+        public KeyResponse UpdateItem(String repoName, String clientKey, String json) => new KeyResponse() { Compete = true };
+        public void DeleteItem(String repoName, String clientKey) { }
+        public void SetCurrentSyncInformation(SynchronizeProcessInfo info) { Informed(); }
+        public void InformPersonal(SynchronizeProcessInfo info) { }
+        public void RunMethod(RunnerInfo runner) { }
+        public void CleanUpArchives() { }
     }
 }

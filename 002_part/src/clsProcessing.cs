@@ -61,7 +61,13 @@ namespace CORE.Synchronizer
             }
         }
 
-        public SynchronizeProcessInfo SyncInfo { get; set; }
+        // each client's task keeps its own sync info
+        private readonly AsyncLocal<SynchronizeProcessInfo> _syncInfo = new AsyncLocal<SynchronizeProcessInfo>();
+        public SynchronizeProcessInfo SyncInfo
+        {
+            get { return _syncInfo.Value; }
+            set { _syncInfo.Value = value; }
+        }
 
         public SynchronizerSettings Settings
         {
@@ -676,6 +682,7 @@ namespace CORE.Synchronizer
                 {
                     SyncStatus.LogEvent("CLIENT " + clientName + " is offline, cannot sync any journals!");
                     NotifyOffline(clientName, cx, sync);
+                    return;
                 }
                 catch (Exception x)
                 {
@@ -859,6 +866,7 @@ namespace CORE.Synchronizer
                 journal.SyncAttempts = 0;
                 journal.LastError = "Client OFFLINE";
                 FileStorage.DumpToFile(journal.JournalFilePath, journal);
+                JournalManager.SkipJournal(journal);
                 return;
             }
             journal.SyncAttempts += 1;

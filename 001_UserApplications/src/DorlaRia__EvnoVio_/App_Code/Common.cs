@@ -70,7 +70,7 @@ namespace NoLIMS.SyncSide
         }
         public static void SaveSettings()
         {
-            string filePath = System.IO.Path.Combine(AppPath, SettingsFileName);
+            string filePath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, SettingsFileName);
             FileStorage.DumpToFile(filePath, Settings);
         }
 
