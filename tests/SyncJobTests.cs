@@ -222,8 +222,13 @@ namespace Tests
         }
 
         [Fact]
-        public void ClientGoingOfflineDuringItsJournalKeepsItForTheNextCycle()
+        public void SystemGoingOfflineDuringAJournalKeepsItForTheNextCycle()
         {
+            _processor.ClientSynchronizers.Add("C", new TestClient() { Updating = () => throw new Exception("No connection could be made because the target machine actively refused it") });
+            JournalManager.SaveJournal(_processor.Core.ServiceCode, new JournalRecord() { From = "C", RepoName = "Report", ItemKey = "rep1" });
+            Assert.True(Task.Run(() => _processor.ProcessCoreJournals()).Wait(20000));
+            Assert.Single(JournalManager.GetStoredJournals(_processor.Core.ServiceCode, 0));
+
             AddClientWithJournal("A", new TestClient() { Adding = () => throw new ClientOfflineException("A is down") }, 0);
             Boolean bOnline = true;
             TestClient b = new TestClient() { Online = () => bOnline };
@@ -256,13 +261,14 @@ namespace Tests
         public Func<Boolean> Online = () => true;
         public Action Adding = () => { };
         public Action Informed = () => { };
+        public Action Updating = () => { };
         public String SupportEmailAddress => "test-lab@localhost";
         public MessageResponse IsOnline => Online() ? MessageResponse.IsSuccessful() : MessageResponse.HasFailed("offline");
         public void Setup(String name, SynchronizerSettings settings, CoreConnectionV8 core) { }
         public List<JournalIndex> GetNextJournals() => new List<JournalIndex>();
         public void ProcessingJournal(String journalKey) { }
         public void ArchieveJournal(String journalKey) { }
-        public JObject UpdateCoreJournalItem(JournalIndex journal, JObject coreItem) => null;
+        public JObject UpdateCoreJournalItem(JournalIndex journal, JObject coreItem) { Updating(); return null; }
         public void AfterUpdateToCoreItemJournal(String repoName, String key, JObject coreItem) { }
         public KeyResponse AddNewItem(String repoName, String json) { Adding(); return new KeyResponse() { Compete = true }; }
         public KeyResponse UpdateItem(String repoName, String clientKey, String json) => new KeyResponse() { Compete = true };

@@ -827,6 +827,7 @@ namespace CORE.Synchronizer
             if (ex is CoreOfflineException)
             {
                 NotifyOffline(CoreName, ex);
+                JournalManager.SkipJournal(journal);
                 return;
             }
             journal.SyncAttempts += 1;
