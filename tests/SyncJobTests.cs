@@ -231,9 +231,7 @@ namespace Tests
 
             AddClientWithJournal("A", new TestClient() { Adding = () => throw new ClientOfflineException("A is down") }, 0);
             Boolean bOnline = true;
-            TestClient b = new TestClient() { Online = () => bOnline };
-            b.Adding = () => { bOnline = false; throw new Exception("B is down"); };
-            AddClientWithJournal("B", b, 0);
+            AddClientWithJournal("B", new TestClient() { Online = () => bOnline, Adding = () => { bOnline = false; throw new Exception("B is down"); } }, 0);
 
             Assert.True(Task.Run(() => _processor.ProcessClientJournals()).Wait(20000));
             Assert.Single(JournalManager.GetStoredJournals("A", 0));
