@@ -2,7 +2,7 @@
 # Starts the lab's SFTP server for the NoLIMS plug-in: Debian's openssh-server on 127.0.0.1:2222, with the
 # user and password that NoLIMS.Settings.Json names and Inbox and Outbox in its home. Runs as root.
 set -e
-settings="$(dirname "$0")/../001_UserApplications/src/NoLIMS.Settings.Json"
+settings="$(dirname "$0")/../NoLIMS.SyncSide/NoLIMS.Settings.Json"
 setting() { sed -n "s/.*\"$1\": *\"\([^\"]*\)\".*/\1/p" "$settings"; }
 user=$(setting User)
 pass=$(setting Pass | base64 -d)
