@@ -75,7 +75,7 @@ namespace NoLIMS.SyncSide
             if (!System.IO.Directory.Exists(clientTempFolder)) System.IO.Directory.CreateDirectory(clientTempFolder);
 
             //Download from the FTP into the temp subfolder and return that folder.
-            var dt = DataAccess.GetResults();
+            DataAccess.GetResults();
             return clientTempFolder;
         }
 

@@ -70,7 +70,6 @@ namespace NoLIMS.SyncSide
             var testOrderId = splitData[0];
             var reportId = splitData[1];
             var outcome = splitData[2];
-            var pendingDate = splitData[3];
 
             var testOrder = Common.Core.Get<TestOrderInfo>("TestOrder", testOrderId);
             if (testOrder == null)

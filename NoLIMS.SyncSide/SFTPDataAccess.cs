@@ -146,21 +146,19 @@ namespace NoLIMS.SyncSide
                         var splitData = fileName.Split('~');
                         if (splitData.Length < 11)
                             continue;
-                        var testName = splitData[2];
-                        var testOrderId = splitData[2];
                         var processIndicators = splitData[4];
                         var ordercontrolCode = splitData[5];
                         var dateOfFile = splitData[6];
-                        var processPriorities = splitData[8];
-                        var XXX = splitData[9];
+                        var testOrderId = splitData[8];
+                        var outcome = splitData[9];
                         var nameFileExtension = splitData[10];
                         var nameParts = nameFileExtension.Split('.');
                         if (nameParts.Length < 2)
                             continue;
-                        var nameFile = nameParts[0];
+                        var reportId = nameParts[0];
                         var fileExtension = nameParts[1];
                         //OutFile
-                        var destinationFile = System.IO.Path.GetFullPath(System.IO.Path.Combine(tempFolder, processPriorities + "." + nameFile + "." + XXX + "." + fileExtension + ".Pending"));
+                        var destinationFile = System.IO.Path.GetFullPath(System.IO.Path.Combine(tempFolder, testOrderId + "." + reportId + "." + outcome + "." + fileExtension + ".Pending"));
                         if (!IsInsideFolder(destinationFile, tempFolder))
                             continue;
                         var fileFullName = System.IO.Path.Combine(InboxFolder, filenameObj.Filename).Replace("\\", "/");
@@ -181,8 +179,6 @@ namespace NoLIMS.SyncSide
             var immediatePendingFiles = System.IO.Directory.EnumerateFiles(TempLocation);
             foreach (var pendingFile in immediatePendingFiles)
             {
-                var keyData = System.IO.Path.GetFileNameWithoutExtension(pendingFile);
-                var splitData = keyData.Split('.');
                 DataRow row = result.NewRow();
                 row["KeyField"] = pendingFile;
                 row["Source"] = "sftp";
@@ -388,7 +384,7 @@ namespace NoLIMS.SyncSide
 
                     var json = FileStorage.Serialize(jsonOrders);
 
-                    var tsvFile = JsonToTSV(json, tsvFilePath);
+                    JsonToTSV(json, tsvFilePath);
 
                     if (countOrders < (numberOfOrdersToSend - 1))
                     {
@@ -505,22 +501,20 @@ namespace NoLIMS.SyncSide
 
             using (var sftp = GetFTPConnection())
             {
-                string handle;
-                handle = sftp.OpenDir(OutboxFolder);
+                sftp.OpenDir(OutboxFolder);
                 if (sftp.LastMethodSuccess != true)
                     return MessageResponse.HasFailed("FTP ERROR: Could not move to the folder on the ftp: " + sftp.LastErrorText);
 
-                string tmp = OutboxFolder;
-                sftp.CreateDir(tmp);
+                sftp.CreateDir(OutboxFolder);
 
-                string tmp1 = sftp.OpenDir(tmp);
+                sftp.OpenDir(OutboxFolder);
                 var outfile = System.IO.Path.Combine(OutboxFolder, fileName).Replace("\\", "/");
                 var infile = filePath.Replace("\\", "/");
                 // Open a file again for writing.  Cause any existing file to be overwritten.
-                string handle1 = sftp.OpenFile(outfile, "writeOnly", "createTruncate");
+                string fileHandle = sftp.OpenFile(outfile, "writeOnly", "createTruncate");
 
                 // Upload from the local file to the SSH server.
-                var success = sftp.UploadFile(handle1, infile);
+                var success = sftp.UploadFile(fileHandle, infile);
                 if (!success)
                     return MessageResponse.HasFailed("Error uploading to FTP: " + sftp.LastErrorText);
 
@@ -572,6 +566,6 @@ namespace NoLIMS.SyncSide
             TaskScheduler.Default);
         }
 
-        private int GetInterval() => (int)Settings.UploadTimerInMinutes * 2;
+        private int GetInterval() => Settings.UploadTimerInMinutes * 2;
     }
 }
