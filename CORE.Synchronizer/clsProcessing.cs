@@ -200,7 +200,7 @@ namespace CORE.Synchronizer
                 }
                 if (okSoFar)
                     Core.ProcessNotifications();
-                SyncStatus.LogEvent("Finished - " + DateTime.Now.ToLongTimeString().ToString());
+                SyncStatus.LogEvent("Finished - " + DateTime.Now.ToLongTimeString());
             }
             catch (Exception x)
             {
@@ -402,7 +402,7 @@ namespace CORE.Synchronizer
             try
             {
                 _clientHasJournals = false;
-                List<System.Threading.Tasks.Task> tasks = new List<System.Threading.Tasks.Task>();
+                List<Task> tasks = new List<Task>();
                 foreach (KeyValuePair<String, IClientSynchronizer> kvp in ClientSynchronizers)
                 {
                     var name = kvp.Key;
@@ -422,7 +422,6 @@ namespace CORE.Synchronizer
 
         private void GetNextJournalsFromClient(String clientName, IClientSynchronizer sync)
         {
-            var SupportPersonalEmail = sync.SupportEmailAddress;
             Int32 count = 0;
             try
             {
@@ -1055,7 +1054,7 @@ namespace CORE.Synchronizer
         internal void TestIcdLookup()
         {
             List<String> icds = new List<String>();
-            var codeField = Convert.ToString("Z71.51,Z71.0,F11");
+            var codeField = "Z71.51,Z71.0,F11";
             if (!String.IsNullOrEmpty(codeField))
             {
                 var parts = codeField.Split(',');
@@ -1109,7 +1108,6 @@ namespace CORE.Synchronizer
             foreach (KeyValuePair<String, IClientSynchronizer> kvp in ClientSynchronizers)
             {
                 var name = kvp.Key;
-                var sync = kvp.Value;
 
                 List<JournalRecord> Journals = JournalManager.GetStoredJournals(name, 0);
                 results.Add(String.Format("{0}: {1}", name, Journals.Count));
@@ -1137,11 +1135,11 @@ namespace CORE.Synchronizer
                     String clientKey = (String)item["clientKey"];
                     if (!String.IsNullOrEmpty(clientKey))
                     {
-                        var data = oldCore.Upsert<JObject>(repo, item, false);
+                        oldCore.Upsert<JObject>(repo, item, false);
                     }
                 }
 
-                if (records.Count() < 300)
+                if (records.Count() < query.NumberPerPage)
                     return;
                 query.PageNumber++;
             }
@@ -1152,7 +1150,6 @@ namespace CORE.Synchronizer
         {
             foreach (KeyValuePair<String, IClientSynchronizer> kvp in ClientSynchronizers)
             {
-                var name = kvp.Key;
                 var sync = kvp.Value;
                 sync.RunMethod(new RunnerInfo() { MethodName = "CreateQueueTable" });
             }
